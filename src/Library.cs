@@ -269,7 +269,7 @@ public class Library : MonoBehaviour
                 SyncDownloadedComics();
                 state.LibraryFolderSet(folders);
             }
-        }, invokeAtStart: true);
+        }, invokeImmediately: true);
         state.Subscribe(State.Key.libraryFolderActive, () => {
             if (!this.gameObject.activeInHierarchy)
             {
@@ -280,7 +280,7 @@ public class Library : MonoBehaviour
                 return;
             }
             OnFolderSet(state.libraryFolderActive);
-        }, invokeAtStart: true);
+        }, invokeImmediately: true);
         state.Subscribe(State.Key.navbarActive, () => {
             if (!this.gameObject.activeInHierarchy)
             {

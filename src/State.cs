@@ -113,6 +113,8 @@ public class State : MonoBehaviour
   {
     section = (int)sectionIn;
     SetDirty(Key.section);
+    // The default Controls tab takes no input of its own, so the tab bar starts with the focus.
+    Set(Key.navbarActive, true);
     LibraryUpdate();
 
     if (sectionIn == Section.Book)
