@@ -97,15 +97,17 @@ public static class Scene
     var page = Make("Page Current", pages.transform);
     var pageNext = Make("Page Next", pages.transform);
     var pagePrev = Make("Page Prev", pages.transform);
-    var comicMaterial = new Material("Comic Page");
+    var comicMaterial = Opaque(new Material("Comic Page"));
+    comicMaterial.SetFloat("_ZoomDistance", 2.5f);
     foreach (var p in new[] { page, pageNext, pagePrev }) p.AddComponent<MeshRenderer>().sharedMaterial = comicMaterial;
 
     var overlay = Make("Comic Overlay", comic.transform);
     var ovrOverlay = overlay.AddComponent<OVROverlay>();
-    ovrOverlay.tex2DMaterial = new Material("Comic Overlay");
+    ovrOverlay.tex2DMaterial = Opaque(new Material("Comic Overlay"));
     var pageOverlay = Make("Page Overlay", comic.transform);
     var ovrOverlayCurrentPage = pageOverlay.AddComponent<OVROverlay>();
-    ovrOverlayCurrentPage.tex2DMaterial = new Material("Page Overlay");
+    ovrOverlayCurrentPage.tex2DMaterial = Opaque(new Material("Page Overlay"));
+    ovrOverlayCurrentPage.tex2DMaterial.SetFloat("_FadeEdge", -1f);
 
     var loadingScreen = Make("Loading Screen", comic.transform);
     toggler.loadingScreen = loadingScreen;
@@ -137,7 +139,7 @@ public static class Scene
     reader.pageNext = pageNext;
     reader.pagePrev = pagePrev;
     reader.comicMaterial = comicMaterial;
-    reader.loadingMaterial = new Material("Page Loading");
+    reader.loadingMaterial = Opaque(new Material("Page Loading"));
     reader.ovrOverlay = ovrOverlay;
     reader.ovrOverlayCurrentPage = ovrOverlayCurrentPage;
   }
@@ -174,7 +176,7 @@ public static class Scene
     controller.bookObject = pages;
     controller.loadingScreen = loadingScreen;
     controller.overlay = Make("Book Overlay", book.transform).transform;
-    controller.overlay.gameObject.AddComponent<OVROverlay>().tex2DMaterial = new Material("Book Overlay");
+    controller.overlay.gameObject.AddComponent<OVROverlay>().tex2DMaterial = Opaque(new Material("Book Overlay"));
     controller.overlayCamera = camera;
     controller.vrCamera = centerEye;
     controller.camera2D = camera2D;
@@ -329,6 +331,13 @@ public static class Scene
     navbar.tabMaterialActive = materials[1];
     navbar.tabMaterialHovered = materials[2];
     return navbarObject;
+  }
+
+  /// <summary>The scene's materials start fully opaque, as the shaders' _Opacity default.</summary>
+  static Material Opaque(Material material)
+  {
+    material.SetFloat("_Opacity", 1f);
+    return material;
   }
 
   static GameObject Make(string name, Transform parent)

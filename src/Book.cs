@@ -19,8 +19,8 @@ public class Book : LibraryFile
 
 	public void Delete ()
 	{
-		// Removes the whole book folder with its contents; a failed delete is ignored.
-		try { Directory.Delete(GetPath(), true); } catch { }
+		// Removes the downloaded book file; a failed delete is ignored.
+		try { File.Delete(GetPath()); } catch { }
 	}
 
 	public string GetServerThumbUrl ()

@@ -292,6 +292,7 @@ public class ComicLibrarySelect : MonoBehaviour {
     numPages = (int) System.Math.Ceiling((decimal) comicSeriesActive.issues.Length / numPerPage);
     SetPaginationText(0, numPages);
     SetIssueMetadataText();
+    hoveredIssueMetadataText.gameObject.SetActive(!state.navbarActive);
     Highlight(0, true);
     state.ComicLibraryPublicSelect(comicId);
   }

@@ -652,7 +652,7 @@ public class Library : MonoBehaviour
             }
             pageNum = numPages - 1;
         }
-        if (pageNum >= numPages)
+        if (pageNum >= numPages && numPages > 0)
         {
             if (numPages <= 1)
             {

@@ -83,7 +83,7 @@ public class PersistentDataManager : MonoBehaviour
         data.comicTutorialCompleted = state.comicTutorialCompleted;
         data.comicsFeatured = state.comicsFeatured;
         data.comicsPublic = state.comicsPublic;
-        data.libraryBookmarks = state.comicLibraryBookmarks;
+        data.libraryBookmarks = state.libraryBookmarks;
 
         File.WriteAllText(dataPath, JsonConvert.SerializeObject(data));
     }

@@ -47,7 +47,8 @@ class Companion
     readonly ConcurrentDictionary<string, byte[]> covers = new();     // book covers by file stamp
     readonly ConcurrentDictionary<string, byte[][]> prepared = new(); // comic pages by id
 
-    public Companion(string root, int port)
+    /// <param name="discovery">The ways it answers discovery: "broadcast", "ssdp", both or neither.</param>
+    public Companion(string root, int port, string discovery)
     {
         this.root = Path.GetFullPath(root).TrimEnd('/');
         url = $"http://localhost:{port}";
@@ -55,15 +56,18 @@ class Companion
         try
         {
             var broadcast = JsonConvert.SerializeObject(new { ip = url });
-            Answer("broadcast", Udp(15157), text => text.Trim('\0', ' ', '\r', '\n') == "NORVINEX" ? broadcast : null);
-            var ssdp = Udp(1900);
-            foreach (var nic in new[] { IPAddress.Any, IPAddress.Loopback })
+            if (discovery.Contains("broadcast")) Answer("broadcast", Udp(15157), text => text.Trim('\0', ' ', '\r', '\n') == "NORVINEX" ? broadcast : null);
+            if (discovery.Contains("ssdp"))
             {
-                var join = new MulticastOption(IPAddress.Parse("239.255.255.250"), nic);
-                try { ssdp.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, join); }
-                catch (SocketException e) when (e.SocketErrorCode == SocketError.AddressAlreadyInUse) { } // same interface
+                var ssdp = Udp(1900);
+                foreach (var nic in new[] { IPAddress.Any, IPAddress.Loopback })
+                {
+                    var join = new MulticastOption(IPAddress.Parse("239.255.255.250"), nic);
+                    try { ssdp.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, join); }
+                    catch (SocketException e) when (e.SocketErrorCode == SocketError.AddressAlreadyInUse) { } // same interface
+                }
+                Answer("M-SEARCH", ssdp, SsdpAnswer);
             }
-            Answer("M-SEARCH", ssdp, SsdpAnswer);
         }
         catch (SocketException e) { Console.Error.WriteLine($"companion: discovery not started: {e.Message}"); }
         Console.WriteLine($"companion {url} serving {this.root}");
