@@ -13,15 +13,17 @@ if [ "$1" = test ]; then
   exec $namespace sh -c "$network && dotnet test tests --no-build --nologo"
 fi
 
+# The server folders are taken out; the other arguments stay, in order, for the player.
 servers=""
-while [ $# -gt 0 ]; do
+n=$#
+while [ $n -gt 0 ]; do
   case "$1" in
-    --companion|--cloud) servers="$servers $1 $(realpath "$2")"; shift 2 ;;
-    *) break ;;
+    --companion|--cloud) servers="$servers $1 $(realpath "$2")"; shift 2; n=$((n - 2)) ;;
+    *) set -- "$@" "$1"; shift; n=$((n - 1)) ;;
   esac
 done
-dotnet build player --nologo -v q >&2
-dotnet build stubs/Servers --nologo -v q >&2
+dotnet build player --nologo -v q -clp:NoSummary >&2
+dotnet build stubs/Servers --nologo -v q -clp:NoSummary >&2
 exec $namespace sh -c "$network"' || exit 1
   if [ -n "$0" ]; then
     log=$(mktemp)

@@ -68,6 +68,9 @@ public static class Show
       case Canvas canvas when !canvas.enabled:
         sb.Append(" [canvas off]");
         break;
+      case GraphicRaycaster raycaster:
+        sb.Append(" [raycaster ").Append(raycaster.GetType().Name).Append(']');
+        break;
       case Button button:
         sb.Append(" [button ").Append(button.colors.normalColor).Append(']');
         break;

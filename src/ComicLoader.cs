@@ -497,26 +497,23 @@ public class ComicLoader : MonoBehaviour {
     if (www.isNetworkError || www.isHttpError || www.error != null) {
       yield break;
     }
-    // Only pages below the slot count are stored on desktop. Pages with a higher number never get
-    // a texture there.
-    if (pageNumber < textures.Length) {
-      if (GetTexture(pageNumber%(preloadRange*2)) != null) {
-        DestroyImmediate(GetTexture(pageNumber), true);
-        textures[pageNumber%(preloadRange*2)] = null;
-        textureSizes[pageNumber%(preloadRange*2)][0] = -1;
-        textureSizes[pageNumber%(preloadRange*2)][1] = -1;
-      }
-      
-      Texture2D tex = ((DownloadHandlerTexture) www.downloadHandler).texture;
-      // The texture is created at runtime and kept out of the scene. It is destroyed explicitly
-      // when its slot is reused.
-      tex.hideFlags = HideFlags.HideAndDontSave;
-      textures[texIndex] = tex;
-      textureSizes[texIndex][0] = tex.width;
-      textureSizes[texIndex][1] = tex.height;
-      texturesPageNums[texIndex] = pageNumber;
-      www.Dispose();
+    // Any page is stored in its slot; the texture of the page that held the slot before is freed.
+    if (textures[texIndex] != null) {
+      DestroyImmediate(textures[texIndex], true);
+      textures[pageNumber%(preloadRange*2)] = null;
+      textureSizes[pageNumber%(preloadRange*2)][0] = -1;
+      textureSizes[pageNumber%(preloadRange*2)][1] = -1;
     }
+    
+    Texture2D tex = ((DownloadHandlerTexture) www.downloadHandler).texture;
+    // The texture is created at runtime and kept out of the scene. It is destroyed explicitly
+    // when its slot is reused.
+    tex.hideFlags = HideFlags.HideAndDontSave;
+    textures[texIndex] = tex;
+    textureSizes[texIndex][0] = tex.width;
+    textureSizes[texIndex][1] = tex.height;
+    texturesPageNums[texIndex] = pageNumber;
+    www.Dispose();
 
     if (state.comicIsLoading) {
       state.ComicLoaded();

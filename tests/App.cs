@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -72,22 +73,35 @@ public sealed class App : IDisposable
   }
 
   /// <summary>Looks at the screen until it holds the text; fails after the timeout.</summary>
-  public string WaitFor(string text, double seconds = 20)
+  public string WaitFor(string text, double seconds = 20) => WaitUntil(screen => screen.Contains(text), text, seconds);
+
+  /// <summary>Looks at the screen until a line matches the pattern.</summary>
+  public string WaitForMatch(string pattern) => WaitUntil(screen => Regex.IsMatch(screen, pattern, RegexOptions.Multiline), pattern, 20);
+
+  public string WaitUntil(Func<string, bool> shows, string what, double seconds = 20)
   {
     var watch = Stopwatch.StartNew();
     string screen;
-    while (!(screen = Screen()).Contains(text))
+    while (!shows(screen = Screen()))
     {
-      if (watch.Elapsed.TotalSeconds > seconds) Assert.Fail($"\"{text}\" not on screen:\n{screen}\nLog:\n{Log}");
+      if (watch.Elapsed.TotalSeconds > seconds) Assert.Fail($"Not on screen: {what}\n{screen}\nLog:\n{Log}");
       Send("wait 0.2");
     }
     return screen;
   }
 
+  /// <summary>A new data folder whose saved data file holds the JSON, as a previous session left it.</summary>
+  public static string SavedData(string json)
+  {
+    var data = Directory.CreateTempSubdirectory("reader-data").FullName;
+    File.WriteAllText(Path.Combine(data, "norvinex.json"), json);
+    return data;
+  }
+
   /// <summary>Dismisses the onboarding screen and opens an app from the home menu: Books or Comics.</summary>
   public void OpenApp(string entry)
   {
-    WaitFor("Press Any");
+    WaitFor("Onboarding");
     Send("button A");
     if (entry == "Comics") Send("key RightArrow");
     Send("key Space");

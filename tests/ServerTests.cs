@@ -56,8 +56,7 @@ public class ServerTests
     app.OpenTab(2, "Heroes One");
 
     app.Send("mount");
-    app.WaitFor("Heroes One");
-    Assert.Contains("GET /?v=1", app.ServerLog);
+    app.WaitUntil(_ => app.ServerLog.Contains("GET /?v=1"), "a second sync");
   }
 
   [Fact]

@@ -1,0 +1,67 @@
+using System.Text.RegularExpressions;
+using Xunit;
+
+/// <summary>Reading a comic (job 6).</summary>
+public class ComicTests
+{
+  const string TutorialDone = "{\"comicTutorialCompleted\": true}";
+
+  static string Page(string page, int number) => $@"^\s+{page} \[Comic Page \S+/images/{number:000} ";
+
+  [Fact]
+  public void TheTutorialRunsFirstThenTheComicLoadsScrollsAndTurnsOnTheHeadset()
+  {
+    using var app = new App(cloud: false);
+    app.OpenApp("Comics");
+    app.OpenTab(2, "Heroes One");
+    app.Send("key RightArrow", "key Space");
+    app.WaitFor("Page Current [Comic Page 01 663x1024]");
+    app.Send("button A", "wait 0.5", "button A", "wait 0.5", "button A", "wait 0.5");
+    app.WaitFor("Page Current [Comic Page 04 663x1024]");
+
+    app.Send("button A");
+    app.WaitForMatch(Page("Page Next", 1));
+    var screen = app.Screen();
+    Assert.True(Regex.IsMatch(screen, Page("Page Current", 0), RegexOptions.Multiline), screen);
+    Assert.Contains("[ComicLoader] Updated texture", app.Log);
+
+    app.Send("stick 0 1 0.5");
+    app.WaitForMatch(@"Comic Overlay Camera \[camera y -\d");
+    app.Send("button A");
+    app.WaitForMatch(Page("Page Current", 1));
+  }
+
+  [Fact]
+  public void InThe2DModePagesPastTheSixthLoadAndTheBookmarkReopens()
+  {
+    using var app = new App("--2d", cloud: false, data: App.SavedData(TutorialDone));
+    app.OpenApp("Comics");
+    app.OpenTab(2, "Heroes One");
+    app.Send("key RightArrow", "key Space");
+    app.WaitForMatch(Page("Page Current", 0));
+    for (var page = 1; page <= 6; page++)
+    {
+      app.Send("wait 0.5", "key LeftShift+RightArrow");
+      app.WaitForMatch(Page("Page Current", page));
+    }
+
+    app.Send("key Escape");
+    app.WaitFor("My Comics");
+    app.Send("key RightArrow", "key Space");
+    app.WaitForMatch(Page("Page Current", 6));
+  }
+
+  [Fact]
+  public void DemoModeFetchesTheFirstTwentyPagesOnly()
+  {
+    using var app = new App("--demo", cloud: false, data: App.SavedData(TutorialDone));
+    app.WaitFor("Demo Text");
+    app.OpenApp("Comics");
+    app.OpenTab(2, "Long Run");
+    app.Send("key RightArrow", "wait 0.3", "key RightArrow", "key Space");
+    app.WaitUntil(_ => app.ServerLog.Contains("/done"), "the download done");
+
+    Assert.True(Regex.IsMatch(app.ServerLog, @"GET /comics/download/\w+/19 "), app.ServerLog);
+    Assert.DoesNotMatch(@"GET /comics/download/\w+/20 ", app.ServerLog);
+  }
+}

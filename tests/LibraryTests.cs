@@ -1,0 +1,90 @@
+using System.IO;
+using Xunit;
+
+/// <summary>My Comics and My Books, and what is saved of them (jobs 3, 7 and 9).</summary>
+public class LibraryTests
+{
+  [Fact]
+  public void FoldersOpenAndBackStepsOutOneLayerAtATime()
+  {
+    using var app = new App(cloud: false);
+    app.OpenApp("Comics");
+    app.OpenTab(2, "Heroes One");
+
+    app.Send("key Space");
+    var screen = app.WaitFor("Nav Title \"Browsing Sub\"");
+    Assert.Contains("<b><size=0.0275>Deeper</size></b>", screen);
+    Assert.Contains("Nested Tale", screen);
+    Assert.Contains("Navbar Nested", screen);
+
+    app.Send("key Escape");
+    app.WaitFor("Nav Title \"Browsing companion\"");
+    app.Send("key Escape");
+    app.WaitFor("Home Menu");
+  }
+
+  [Fact]
+  public void AFolderBookmarkSurvivesASaveAndALoad()
+  {
+    string data;
+    using (var app = new App(cloud: false))
+    {
+      data = app.Data;
+      app.OpenApp("Comics");
+      app.OpenTab(2, "Heroes One");
+      app.Send("key Space");
+      app.WaitFor("Nested Tale");
+      app.Send("key RightArrow");
+      app.WaitFor("Tile 1 (highlighted)");
+      app.Quit();
+    }
+
+    using (var app = new App(cloud: false, data: data))
+    {
+      app.OpenApp("Comics");
+      app.OpenTab(2, "Heroes One");
+      app.Send("key Space");
+      app.WaitFor("Tile 1 (highlighted)");
+    }
+  }
+
+  [Fact]
+  public void DownloadedComicsAreReportedAndStayWhenOffline()
+  {
+    using var app = new App(cloud: false, data: App.SavedData("{\"comicTutorialCompleted\": true}"));
+    app.OpenApp("Comics");
+    app.OpenTab(2, "Heroes One");
+    app.Send("key RightArrow", "key Space");
+    app.WaitUntil(_ => app.ServerLog.Contains("/done"), "the download done");
+    app.Send("button B");
+    app.WaitFor("My Comics");
+
+    app.Send("mount");
+    app.WaitUntil(_ => app.ServerLog.Contains("app reports 1 downloaded"), "the downloaded ids");
+    app.StopServers();
+    app.Send("mount");
+    var screen = app.WaitFor("My Comics  \uf0c7");
+    Assert.Contains("Heroes One", screen);
+    Assert.DoesNotContain("Long Run", screen);
+    Assert.Contains("Icon: Downloaded", screen);
+  }
+
+  [Fact]
+  public void DeletingADownloadedBookRemovesIt()
+  {
+    using var app = new App(cloud: false);
+    app.OpenApp("Books");
+    app.OpenTab(1, "Books</size>");
+    app.Send("key Space");
+    app.WaitFor("Little Book");
+    app.Send("key Space");
+    app.WaitFor("Chapter One");
+    app.Send("key Escape");
+    app.WaitFor("Icon: Downloaded");
+
+    app.Send("key Delete");
+    var screen = app.WaitFor("Icon: Cloud");
+    Assert.DoesNotContain("Icon: Downloaded", screen);
+    Assert.Empty(Directory.GetFiles(Path.Combine(app.Data, "books")));
+  }
+}
