@@ -1,6 +1,7 @@
+using System.IO;
 using Xunit;
 
-/// <summary>Analytics in production, the debug log panel and saving on headset removal (jobs 9 to 11).</summary>
+/// <summary>Saving on headset removal, analytics in production and the debug log panel (jobs 9 to 11).</summary>
 public class AppTests
 {
   [Fact]
@@ -25,5 +26,18 @@ public class AppTests
     using var app = new App(companion: false, cloud: false);
     app.WaitFor("Press Any");
     Assert.DoesNotContain("[Amplitude]", app.Log);
+  }
+
+  [Fact]
+  public void TakingTheHeadsetOffSavesThePublicComics()
+  {
+    using var app = new App(companion: false);
+    var saved = Path.Combine(app.Data, "norvinex.json");
+    app.OpenApp("Comics");
+    app.OpenTab(1, "space-cats/issue-1/000");
+    Assert.DoesNotContain("Space Cats", File.ReadAllText(saved));
+
+    app.Send("unmount");
+    app.WaitUntil(_ => File.ReadAllText(saved).Contains("Space Cats"), "the saved public comics");
   }
 }

@@ -79,4 +79,18 @@ public class StateTests : IDisposable
     Assert.Equal("Cloud \uf1eb http://localhost", text.text);
     UnityEngine.Object.DestroyImmediate(textObject);
   }
+
+  [Fact]
+  public void TheDebugLogKeepsTheLastFifteenMessagesOnlyWhileItIsOn()
+  {
+    state.DebugLog("while off");
+    Assert.Equal("", state.debugLog);
+
+    state.debugLogActive = true;
+    for (var i = 1; i <= 16; i++) state.DebugLog("message " + i);
+
+    Assert.Equal(15, state.debugLogArray.Count);
+    Assert.StartsWith("message 2\n", state.debugLog);
+    Assert.EndsWith("\nmessage 16", state.debugLog);
+  }
 }
