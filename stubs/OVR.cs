@@ -1,8 +1,6 @@
 // Stand-in for the Oculus (Meta) SDK's scripts: controller input fed by the host, headset mount
 // events raised by the host, compositor overlays that keep what they are given, and the UI raycaster.
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.XR;
@@ -23,15 +21,13 @@ public static class OVRInput
   /// <summary>A stick pushed past half way counts as its direction button, as on the controller.</summary>
   const float DirectionThreshold = 0.5f;
 
-  static readonly Dictionary<string, int> holds = new Dictionary<string, int>();
-  static HashSet<string> previous = new HashSet<string>();
-  static HashSet<string> current = new HashSet<string>();
+  static readonly Holds<string> buttons = new Holds<string>();
   static Vector2 rightStickHeld;
   static int rightStickFrames;
   static Vector2 rightStick;
 
   /// <summary>Holds buttons (names of Button or RawButton) for a number of frames, from the next one.</summary>
-  public static void Hold(string button, int frames) => holds[button] = frames;
+  public static void Hold(string button, int frames) => buttons.Hold(button, frames);
 
   /// <summary>Holds the right thumbstick at x, y for a number of frames, from the next one.</summary>
   public static void HoldRightStick(float x, float y, int frames)
@@ -42,24 +38,18 @@ public static class OVRInput
 
   internal static void NextFrame()
   {
-    previous = current;
-    current = new HashSet<string>();
-    foreach (var button in holds.Keys.ToArray())
-    {
-      if (holds[button]-- > 0) current.Add(button);
-      else holds.Remove(button);
-    }
+    buttons.NextFrame();
     rightStick = rightStickFrames-- > 0 ? rightStickHeld : Vector2.zero;
-    if (rightStick.y > DirectionThreshold) current.Add(nameof(Button.SecondaryThumbstickUp));
-    if (rightStick.y < -DirectionThreshold) current.Add(nameof(Button.SecondaryThumbstickDown));
-    if (rightStick.x < -DirectionThreshold) current.Add(nameof(Button.SecondaryThumbstickLeft));
-    if (rightStick.x > DirectionThreshold) current.Add(nameof(Button.SecondaryThumbstickRight));
+    if (rightStick.y > DirectionThreshold) buttons.current.Add(nameof(Button.SecondaryThumbstickUp));
+    if (rightStick.y < -DirectionThreshold) buttons.current.Add(nameof(Button.SecondaryThumbstickDown));
+    if (rightStick.x < -DirectionThreshold) buttons.current.Add(nameof(Button.SecondaryThumbstickLeft));
+    if (rightStick.x > DirectionThreshold) buttons.current.Add(nameof(Button.SecondaryThumbstickRight));
   }
 
-  public static bool Get(Button button) => current.Contains(button.ToString());
-  public static bool Get(RawButton button) => current.Contains(button.ToString());
-  public static bool GetDown(Button button, Controller controller = Controller.Active) => current.Contains(button.ToString()) && !previous.Contains(button.ToString());
-  public static bool GetDown(RawButton button, Controller controller = Controller.Active) => current.Contains(button.ToString()) && !previous.Contains(button.ToString());
+  public static bool Get(Button button) => buttons.Get(button.ToString());
+  public static bool Get(RawButton button) => buttons.Get(button.ToString());
+  public static bool GetDown(Button button, Controller controller = Controller.Active) => buttons.GetDown(button.ToString());
+  public static bool GetDown(RawButton button, Controller controller = Controller.Active) => buttons.GetDown(button.ToString());
   public static Vector2 Get(RawAxis2D axis) => axis == RawAxis2D.RThumbstick ? rightStick : Vector2.zero;
 }
 

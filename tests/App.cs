@@ -116,6 +116,17 @@ public sealed class App : IDisposable
     return WaitFor(shows);
   }
 
+  /// <summary>Opens the fixture's book from its folder in My Books; returns the screen once it shows.</summary>
+  public string OpenLittleBook()
+  {
+    OpenApp("Books");
+    OpenTab(1, "Books</size>");
+    Send("key Space");
+    WaitFor("Little Book");
+    Send("key Space");
+    return WaitFor("Chapter Three: Home");
+  }
+
   public void StopServers()
   {
     servers.Kill(true);

@@ -8,12 +8,7 @@ public class BookTests
   public void ABookDownloadsScrollsIntoItsSecondChapterAndReopensAtItsBookmark()
   {
     using var app = new App(cloud: false);
-    app.OpenApp("Books");
-    app.OpenTab(1, "Books</size>");
-    app.Send("key Space");
-    app.WaitFor("Little Book");
-    app.Send("key Space");
-    var screen = app.WaitFor("Chapter Three: Home");
+    var screen = app.OpenLittleBook();
     Assert.Contains("[canvas off]", screen);
 
     app.Send("key RightArrow", "wait 0.6", "key RightArrow", "wait 0.6", "key RightArrow", "wait 0.6");

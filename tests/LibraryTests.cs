@@ -73,12 +73,7 @@ public class LibraryTests
   public void DeletingADownloadedBookRemovesIt()
   {
     using var app = new App(cloud: false);
-    app.OpenApp("Books");
-    app.OpenTab(1, "Books</size>");
-    app.Send("key Space");
-    app.WaitFor("Little Book");
-    app.Send("key Space");
-    app.WaitFor("Chapter One");
+    app.OpenLittleBook();
     app.Send("key Escape");
     app.WaitFor("Icon: Downloaded");
 

@@ -236,7 +236,7 @@ namespace UnityEngine
       try
       {
         var result = method.Invoke(behaviour, method.GetParameters().Length == 0 ? null : args);
-        if (result is IEnumerator routine) StartCoroutine(behaviour, routine, null);
+        if (result is IEnumerator routine) StartCoroutine(behaviour, routine);
       }
       catch (TargetInvocationException e)
       {
@@ -251,14 +251,14 @@ namespace UnityEngine
     }
 
     /// <summary>Runs the routine to its first yield at once; an inactive object starts none.</summary>
-    internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine, string methodName)
+    internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
     {
       if (!owner.gameObject.activeInHierarchy)
       {
         Debug.LogError("Coroutine couldn't be started because the the game object '" + owner.name + "' is inactive!");
         return null;
       }
-      var coroutine = new Coroutine { owner = owner, root = routine, methodName = methodName };
+      var coroutine = new Coroutine { owner = owner };
       coroutine.stack.Push(routine);
       coroutines.Add(coroutine);
       Step(coroutine);
@@ -312,8 +312,6 @@ namespace UnityEngine
   public sealed class Coroutine : YieldInstruction
   {
     internal MonoBehaviour owner;
-    internal IEnumerator root;
-    internal string methodName;
     internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
     internal object waitingOn;
     internal float resumeAt;

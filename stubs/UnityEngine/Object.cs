@@ -12,15 +12,11 @@ namespace UnityEngine
 
   public class Object
   {
-    static int nextInstanceId;
-    int instanceId = ++nextInstanceId;
     string objectName = "";
     internal bool destroyed;
 
     public virtual string name { get => objectName; set => objectName = value; }
     public HideFlags hideFlags;
-
-    public int GetInstanceID() => instanceId;
 
     /// <summary>Like Unity, a destroyed object compares equal to null.</summary>
     public static bool operator ==(Object a, Object b)
@@ -39,11 +35,7 @@ namespace UnityEngine
 
     public static void Destroy(Object obj) => Engine.Destroy(obj, false);
 
-    public static void Destroy(Object obj, float delay) => Engine.Destroy(obj, false);
-
     public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false) => Engine.Destroy(obj, true);
-
-    public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
 
     /// <summary>
     /// Copies the original's whole hierarchy under parent, keeping local positions; references
@@ -88,7 +80,6 @@ namespace UnityEngine
       {
         var clone = (Component)component.MemberwiseClone();
         clone.destroyed = false;
-        clone.instanceId = ++nextInstanceId;
         clone.gameObject = copy;
         if (clone is Behaviour b) { b.awoken = false; b.started = false; }
         copy.components.Add(clone);
@@ -232,19 +223,15 @@ namespace UnityEngine
 
   public class MonoBehaviour : Behaviour
   {
-    public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine, null);
+    public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
 
     public Coroutine StartCoroutine(string methodName)
     {
       var method = Engine.FindMethod(GetType(), methodName);
-      return Engine.StartCoroutine(this, (IEnumerator)method.Invoke(this, null), methodName);
+      return Engine.StartCoroutine(this, (IEnumerator)method.Invoke(this, null));
     }
 
     public void StopCoroutine(Coroutine routine) => Engine.StopCoroutines(c => c == routine);
-
-    public void StopCoroutine(IEnumerator routine) => Engine.StopCoroutines(c => c.root == routine);
-
-    public void StopCoroutine(string methodName) => Engine.StopCoroutines(c => c.owner == this && c.methodName == methodName);
 
     public void StopAllCoroutines() => Engine.StopCoroutines(c => c.owner == this);
 

@@ -29,7 +29,6 @@ namespace UnityEngine
   {
     public static void Log(object message) => Console.Error.WriteLine(message);
     public static void Log(object message, Object context) => Log(message);
-    public static void LogWarning(object message) => Console.Error.WriteLine("Warning: " + message);
     public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
     public static void LogException(Exception exception) => Console.Error.WriteLine("Exception: " + exception);
     public static void LogException(Exception exception, Object context) => LogException(exception);
@@ -37,31 +36,44 @@ namespace UnityEngine
 
   public enum KeyCode { None, Space, Escape, Delete, UpArrow, DownArrow, LeftArrow, RightArrow, LeftShift, A, D, R, S, W }
 
+  /// <summary>Inputs held for a number of frames, sampled once a frame.</summary>
+  internal sealed class Holds<T>
+  {
+    readonly Dictionary<T, int> frames = new Dictionary<T, int>();
+    HashSet<T> previous = new HashSet<T>();
+    public HashSet<T> current = new HashSet<T>();
+
+    public void Hold(T input, int count) => frames[input] = count;
+
+    public void NextFrame()
+    {
+      previous = current;
+      current = new HashSet<T>();
+      foreach (var input in frames.Keys.ToArray())
+      {
+        if (frames[input]-- > 0) current.Add(input);
+        else frames.Remove(input);
+      }
+    }
+
+    public bool Get(T input) => current.Contains(input);
+    public bool GetDown(T input) => current.Contains(input) && !previous.Contains(input);
+  }
+
   /// <summary>Keyboard and mouse state, fed by the host through Hold and sampled once a frame.</summary>
   public static class Input
   {
-    static readonly Dictionary<KeyCode, int> holds = new Dictionary<KeyCode, int>();
-    static HashSet<KeyCode> previous = new HashSet<KeyCode>();
-    static HashSet<KeyCode> current = new HashSet<KeyCode>();
+    static readonly Holds<KeyCode> keys = new Holds<KeyCode>();
 
     public static Vector3 mousePosition => Vector3.zero;
 
     /// <summary>Holds a key for the given number of frames, starting with the next one.</summary>
-    public static void Hold(KeyCode key, int frames) => holds[key] = frames;
+    public static void Hold(KeyCode key, int frames) => keys.Hold(key, frames);
 
-    internal static void NextFrame()
-    {
-      previous = current;
-      current = new HashSet<KeyCode>();
-      foreach (var key in holds.Keys.ToArray())
-      {
-        if (holds[key]-- > 0) current.Add(key);
-        else holds.Remove(key);
-      }
-    }
+    internal static void NextFrame() => keys.NextFrame();
 
-    public static bool GetKey(KeyCode key) => current.Contains(key);
-    public static bool GetKeyDown(KeyCode key) => current.Contains(key) && !previous.Contains(key);
+    public static bool GetKey(KeyCode key) => keys.Get(key);
+    public static bool GetKeyDown(KeyCode key) => keys.GetDown(key);
     public static bool GetMouseButtonDown(int button) => false;
   }
 
