@@ -1,8 +1,10 @@
 #!/bin/sh
 # Builds, then runs the app or its tests inside a private network namespace: the app broadcasts and
 # multicasts, so it and the stand-in servers never touch the machine's own network.
-#   ./run.sh [--companion DIR] [--cloud DIR] [player options]   starts the app (see README)
-#   ./run.sh test                                                builds and runs the tests
+#   ./run.sh [--companion DIR] [--discovery LIST] [--cloud DIR] [player options]
+#       starts the stand-in servers on the folders given and the app (see README)
+#   ./run.sh test
+#       builds and runs the tests
 set -e
 cd "$(dirname "$0")"
 if [ "$(id -u)" = 0 ]; then namespace="unshare -n"; else namespace="unshare -rn"; fi
@@ -19,6 +21,7 @@ n=$#
 while [ $n -gt 0 ]; do
   case "$1" in
     --companion|--cloud) servers="$servers $1 $(realpath "$2")"; shift 2; n=$((n - 2)) ;;
+    --discovery) servers="$servers $1 $2"; shift 2; n=$((n - 2)) ;;
     *) set -- "$@" "$1"; shift; n=$((n - 1)) ;;
   esac
 done
