@@ -85,7 +85,7 @@ public static class Program
     {
       case "key":
         foreach (var key in words[1].Split('+')) Input.Hold(Enum.Parse<KeyCode>(key), Frames(Seconds(2)));
-        return Math.Max(Seconds(2), 0) + 2 * FrameSeconds;
+        return Seconds(2) + 2 * FrameSeconds;
       case "button":
         foreach (var button in words[1].Split('+'))
         {
