@@ -58,7 +58,7 @@ public static class Program
       var wait = next - DateTime.UtcNow;
       if (wait > TimeSpan.Zero) Thread.Sleep(wait);
       Engine.Frame();
-      if (Time.time < busyUntil) continue;
+      if (Time.time < busyUntil || Engine.frameCount < busyFrame) continue;
       if (commands.IsCompleted) break;
       if (!commands.TryTake(out var command)) continue;
       try
@@ -74,7 +74,16 @@ public static class Program
     return 0;
   }
 
-  /// <summary>Carries out one command; returns the seconds of frames it takes.</summary>
+  static int busyFrame;
+
+  /// <summary>Input held from the next frame for the given frames keeps the next command back until a frame has run with it released.</summary>
+  static float Held(int frames)
+  {
+    busyFrame = Engine.frameCount + frames + 1;
+    return 0;
+  }
+
+  /// <summary>Carries out one command; returns the seconds of frames it takes (input is counted in frames instead).</summary>
   static float Run(string command)
   {
     var words = command.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -85,17 +94,17 @@ public static class Program
     {
       case "key":
         foreach (var key in words[1].Split('+')) Input.Hold(Enum.Parse<KeyCode>(key), Frames(Seconds(2)));
-        return Seconds(2) + 2 * FrameSeconds;
+        return Held(Frames(Seconds(2)));
       case "button":
         foreach (var button in words[1].Split('+'))
         {
           if (!Enum.TryParse<OVRInput.Button>(button, out _) && !Enum.TryParse<OVRInput.RawButton>(button, out _)) throw new ArgumentException("no such button");
           OVRInput.Hold(button, Frames(Seconds(2)));
         }
-        return Seconds(2) + 2 * FrameSeconds;
+        return Held(Frames(Seconds(2)));
       case "stick":
         OVRInput.HoldRightStick(Seconds(1), Seconds(2), Frames(Seconds(3)));
-        return Seconds(3) + 2 * FrameSeconds;
+        return Held(Frames(Seconds(3)));
       case "wait":
         return Seconds(1);
       case "mount":

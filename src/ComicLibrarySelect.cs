@@ -266,15 +266,14 @@ public class ComicLibrarySelect : MonoBehaviour {
   }
 
   void SortComics() {
-    // Featured comics sort by their position as a string and others by id, so featured ones come
-    // first only while ids sort after those digits; positions 10 and above sort between 1 and 2.
+    // Featured comics come first, in the order of the featured list, then the others by id.
     comicsSorted = comics.OrderBy(comic => {
       string comicId = comic.Value.id;
       int featuredIndex = System.Array.IndexOf(state.comicsFeatured, comicId);
       if (featuredIndex != -1) {
-        return featuredIndex.ToString();
+        return (featuredIndex, "");
       }
-      return comic.Value.id;
+      return (int.MaxValue, comic.Value.id);
     }).Select(comic => comic.Value).ToList();
   }
 

@@ -203,9 +203,9 @@ public class ComicLoader : MonoBehaviour {
     downloadRequests = new UnityWebRequestAsyncOperation[urls.Length];
     if (state.isDemoMode && !issue.isPublic) {
       // Non-public comics in demo mode fetch only the first 20 pages. Pages past that index are
-      // served as demoPage by the getters.
+      // served as demoPage by the getters. Only the window around the current page loads now.
       for (int i = 0; i < Math.Min(issue.pages, NUM_DEMO_PAGES); ++i) {
-        yield return DownloadPage(issue, i, loadNow: true);
+        yield return DownloadPage(issue, i, loadNow: Math.Abs(i - state.comicPageCurrent) <= preloadRange);
       }
       UnityWebRequest req = new UnityWebRequest(state.mediaServerUrl + "/comics/download/" + issue.id + "/done");
       req.method = "POST";

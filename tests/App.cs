@@ -27,10 +27,11 @@ public sealed class App : IDisposable
 
   /// <param name="data">A data folder to reuse; a new one by default.</param>
   /// <param name="discovery">The ways the companion answers discovery: broadcast, ssdp, both or none.</param>
-  public App(string playerArgs = "", bool companion = true, bool cloud = true, string data = null, string discovery = "broadcast,ssdp")
+  /// <param name="cloudFixture">The fixture folder that the cloud stand-in serves.</param>
+  public App(string playerArgs = "", bool companion = true, bool cloud = true, string data = null, string discovery = "broadcast,ssdp", string cloudFixture = "cloud")
   {
     Data = data ?? Directory.CreateTempSubdirectory("reader-data").FullName;
-    var serverArgs = (companion ? $"--companion \"{Fixture("companion")}\" --discovery {discovery} " : "") + (cloud ? $"--cloud \"{Fixture("cloud")}\"" : "");
+    var serverArgs = (companion ? $"--companion \"{Fixture("companion")}\" --discovery {discovery} " : "") + (cloud ? $"--cloud \"{Fixture(cloudFixture)}\"" : "");
     if (serverArgs != "")
     {
       servers = Start(Path.Combine(Root, "stubs/Servers/bin", Configuration, "net10.0/StandInServers.dll"), serverArgs);

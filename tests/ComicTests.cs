@@ -63,5 +63,6 @@ public class ComicTests
 
     Assert.True(Regex.IsMatch(app.ServerLog, @"GET /comics/download/\w+/19 "), app.ServerLog);
     Assert.DoesNotMatch(@"GET /comics/download/\w+/20 ", app.ServerLog);
+    app.WaitForMatch(Page("Page Current", 0));
   }
 }

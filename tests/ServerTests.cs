@@ -39,6 +39,16 @@ public class ServerTests
   }
 
   [Fact]
+  public void FeaturedComicsKeepTheFeaturedListOrderPastTheTenth()
+  {
+    using var app = new App(companion: false, cloudFixture: "cloud-featured");
+    app.OpenApp("Comics");
+    var screen = app.OpenTab(1, "Cover 2 [Cover http");
+
+    Assert.Matches(@"Cover 0 .*/s11/.*\n\s+Cover 1 .*/s10/.*\n\s+Cover 2 .*/s09/", screen);
+  }
+
+  [Fact]
   public void WithoutServersTheAppIsOffline()
   {
     using var app = new App(companion: false, cloud: false);
