@@ -24,6 +24,7 @@ public sealed class App : IDisposable
   readonly StringBuilder log = new StringBuilder();
   readonly StringBuilder serverLog = new StringBuilder();
   public readonly string Data;
+  readonly bool cloud;
 
   /// <param name="data">A data folder to reuse; a new one by default.</param>
   /// <param name="discovery">The ways the companion answers discovery: broadcast, ssdp, both or none.</param>
@@ -31,6 +32,7 @@ public sealed class App : IDisposable
   public App(string playerArgs = "", bool companion = true, bool cloud = true, string data = null, string discovery = "broadcast,ssdp", string cloudFixture = "cloud")
   {
     Data = data ?? Directory.CreateTempSubdirectory("reader-data").FullName;
+    this.cloud = cloud;
     var serverArgs = (companion ? $"--companion \"{Fixture("companion")}\" --discovery {discovery} " : "") + (cloud ? $"--cloud \"{Fixture(cloudFixture)}\"" : "");
     if (serverArgs != "")
     {
@@ -107,6 +109,8 @@ public sealed class App : IDisposable
     if (entry == "Comics") Send("key RightArrow");
     Send("key Space");
     WaitFor(entry == "Comics" ? "Comic Menu" : "Book Menu");
+    // Without the cloud the app goes offline when its request fails, and that gives the tab bar the focus.
+    if (!cloud) WaitFor("Offline Mode");
   }
 
   /// <summary>Moves along the tab bar, which has the focus when an app opens, and picks the tab.</summary>
