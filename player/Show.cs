@@ -64,6 +64,7 @@ public static class Show
         sb.Append(" [camera y ").Append(Number(camera.transform.localPosition.y));
         if (camera.orthographic) sb.Append(" size ").Append(Number(camera.orthographicSize));
         sb.Append(']');
+        if (camera.targetTexture != null) sb.Append(" [target ").Append(camera.targetTexture.width).Append('x').Append(camera.targetTexture.height).Append(']');
         break;
       case Canvas canvas when !canvas.enabled:
         sb.Append(" [canvas off]");

@@ -47,6 +47,11 @@ public class BookController : MonoBehaviour
         OVRManager.HMDMounted += Recenter;
     }
 
+    void OnDestroy ()
+    {
+        OVRManager.HMDMounted -= Recenter;
+    }
+
     void OnEnable ()
     {
         Recenter();

@@ -72,6 +72,8 @@ public class BookReader : MonoBehaviour
             if (req.isNetworkError || req.isHttpError)
             {
                 Debug.Log("[BookReader] Error downloading book: " + req.error);
+                // An error body written to the book's path is not a downloaded book.
+                if (req.isHttpError) File.Delete(bookIn.GetPath());
                 Exit();
                 yield break;
             }

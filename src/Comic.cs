@@ -43,7 +43,7 @@ using UnityEngine;
 
   public string GetServerThumbUrl()
   {
-    return State.Instance.mediaServerUrl + "/books/thumbnail/" + id;
+    return State.Instance.mediaServerUrl + "/comics/thumbnail/" + id;
   }
 
   public string GetThumbPath()

@@ -75,7 +75,15 @@ public class ComicController : MonoBehaviour
                 Invoke("UpdateScrollOverlay", 0.1f); // sometimes seems any changes to overlay position on same frame as toggle cause artifacts, so have this on later
             }
         }, true);
-        OVRManager.HMDMounted += () => { Invoke("Recenter", 0.25f); }; // In Quest 2 it seems if we don't have a delay for recentering here, then the menu jumps given that play area boundries have not been set
+        OVRManager.HMDMounted += RecenterDelayed;
+    }
+    private void OnDestroy()
+    {
+        OVRManager.HMDMounted -= RecenterDelayed;
+    }
+    private void RecenterDelayed()
+    {
+        Invoke("Recenter", 0.25f); // In Quest 2 it seems if we don't have a delay for recentering here, then the menu jumps given that play area boundries have not been set
     }
     private void Update()
     {
@@ -329,7 +337,7 @@ public class ComicController : MonoBehaviour
         float pageTargetY = reader.page.transform.localPosition.y;
         float adjustment = (ComicConstants.PAGE_HEIGHT_W_MARGIN / 4f);
         // No snap when it would move more than a seventh of a page height past the last page.
-        if (state.comicPageCurrent >= state.comicPageCount - 1 && currentY < pageTargetY - (ComicConstants.PAGE_HEIGHT_W_MARGIN / 7) - adjustment)
+        if (state.comicPageCurrent >= state.comicPageCount - 1 && currentY < pageTargetY - (ComicConstants.PAGE_HEIGHT_W_MARGIN / 7) + adjustment)
         {
             return;
         }

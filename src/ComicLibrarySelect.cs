@@ -107,15 +107,19 @@ public class ComicLibrarySelect : MonoBehaviour {
 
     if (comics == null) { return; }
 
-    // Navigation.
+    var itemsCount = comicSeriesActive == null ? comicsSorted.Count : comicSeriesActive.issues.Length;
+    // Navigation. Page jumps stay within the pages that hold items and land on one of them.
     if (InputUtils.Left(false)) {
       Navigate(-1);
     } else if (InputUtils.Right(false)) { 
       Navigate(1);
     } else if (InputUtils.Left(true)) {
-      LoadPage(page - 1);
+      if (page > 0) { LoadPage(page - 1); }
     } else if (InputUtils.Right(true)) {
-      LoadPage(page + 1);
+      if ((page + 1) * numPerPage < itemsCount) {
+        index = System.Math.Min(index, itemsCount - 1 - (page + 1) * numPerPage);
+        LoadPage(page + 1);
+      }
     }
     
     // Selection.
@@ -427,6 +431,7 @@ public class ComicLibrarySelect : MonoBehaviour {
     if (www.isNetworkError || www.isHttpError) {
       Debug.Log("Network error " + url);
       Log(www.error + " " + url);
+      www.Dispose();
       // Removed on failure so a later page load can request this URL again; successful URLs are
       // removed only after display, or left in the list when the tile went out of view.
       texturesLoading.Remove(url);
@@ -449,6 +454,7 @@ public class ComicLibrarySelect : MonoBehaviour {
       // The request's own decoded texture is destroyed on every successful response because only a
       // copy is kept; the cached entry is never this object.
       DestroyImmediate(((DownloadHandlerTexture) www.downloadHandler).texture); // Prevent leaking horribly.
+      www.Dispose();
       if (!textureCache.ContainsKey(url)) {
         textureCache.Add(url, new TextureCacheItem(texture, Time.time));
       }

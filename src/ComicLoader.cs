@@ -280,9 +280,7 @@ public class ComicLoader : MonoBehaviour {
       string url = issue.GetS3Url("metadata.json");
       UnityWebRequest metaReq = UnityWebRequest.Get(url);
       yield return metaReq.SendWebRequest();
-      // Only network errors are checked for public metadata, so an HTTP error body reaches the
-      // JSON parse.
-      if (metaReq.isNetworkError) {
+      if (metaReq.isNetworkError || metaReq.isHttpError) {
         Log("Error: " + metaReq.error);
       } else {
         dynamic obj = JsonConvert.DeserializeObject(metaReq.downloadHandler.text);
@@ -303,8 +301,10 @@ public class ComicLoader : MonoBehaviour {
         yield return metaReq.SendWebRequest();
         if (metaReq.isNetworkError || metaReq.isHttpError) {
           Log(metaReq.error);
+          metaReq.Dispose();
         } else {
           float[][][] colors = JsonConvert.DeserializeObject<float[][][]>(metaReq.downloadHandler.text);
+          metaReq.Dispose();
 
           issue.SaveColors(colors);
           state.ComicSkyLoaded(issue, colors);
@@ -354,6 +354,8 @@ public class ComicLoader : MonoBehaviour {
     yield return downloadRequests[i];
     if (req.isNetworkError || req.isHttpError) {
       Log(String.Format("Error downloading page ${0}", i));
+      // An error body written to the page path is removed, so the retry downloads the page again.
+      if (File.Exists(localPath)) { File.Delete(localPath); }
       yield return new WaitForSeconds(0.5f);
       // Retries without limit every 0.5 s. isDownloading stays true for the page until a retry
       // succeeds.
@@ -378,6 +380,7 @@ public class ComicLoader : MonoBehaviour {
         req = new UnityWebRequest(state.mediaServerUrl + "/comics/download/" + issue.id + "/done");
         req.method = "POST";
         yield return req.SendWebRequest();
+        req.Dispose();
       }
     }
   }
@@ -495,6 +498,7 @@ public class ComicLoader : MonoBehaviour {
       yield return new WaitForSeconds(0f);
     }
     if (www.isNetworkError || www.isHttpError || www.error != null) {
+      www.Dispose();
       yield break;
     }
     // Any page is stored in its slot; the texture of the page that held the slot before is freed.

@@ -314,7 +314,9 @@ public class ComicReader : MonoBehaviour
             StartCoroutine(FadeInCurrentPageOverlay());
         } else if (!visible && overlay.active) {
             // Stops a running fade-out on the mesh page before its opacity is restored to 1.
+            LeanTween.cancel(pagePrev);
             LeanTween.cancel(page);
+            LeanTween.cancel(pageNext);
             renderers[pagePrev].material.SetFloat("_Opacity", 1f);
             renderers[page].material.SetFloat("_Opacity", 1f);
             renderers[pageNext].material.SetFloat("_Opacity", 1f);
@@ -327,10 +329,12 @@ public class ComicReader : MonoBehaviour
         while (isFadingIn) {
             yield return new WaitForSeconds(0f);
         }
-        LeanTween.value(page, (value) => {
-            renderers[page].material.SetFloat("_Opacity", value);
+        // The fade stays on the page object it began on, even when a page turn renames the pages.
+        var pageFading = page;
+        LeanTween.value(pageFading, (value) => {
+            renderers[pageFading].material.SetFloat("_Opacity", value);
             ovrOverlay.forceUpdate = true;
-        }, renderers[page].material.GetFloat("_Opacity"), 0f, 0.15f).setEaseOutQuint();
+        }, renderers[pageFading].material.GetFloat("_Opacity"), 0f, 0.15f).setEaseOutQuint();
         yield return null;
     }
 

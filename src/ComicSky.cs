@@ -66,7 +66,7 @@ public class ComicSky : MonoBehaviour
                     if (colors != null && colors.Length > 0) {
                         if (animateCoroutine != null)
                             StopCoroutine(animateCoroutine);
-                        animateCoroutine = StartCoroutine(AnimateToColor(colors[0]));
+                        animateCoroutine = StartCoroutine(AnimateToColor(colors[0], 1.5f, true));
                     }
                 }
             }
@@ -136,9 +136,8 @@ public class ComicSky : MonoBehaviour
                 colorHelper.b = startColors[i][2] * (1f - progress) + endColors[i][2] * progress;
                 mat.SetColor(colorProperties[i], colorHelper);
             }
-            // Time advances by a fixed 0.01 per step instead of real elapsed time, so the real
-            // duration depends on frame timing.
-            progressTime += 0.01f;
+            // Time advances by the frame's time, so the animation lasts its duration at any frame rate.
+            progressTime += Time.deltaTime;
             yield return new WaitForSeconds(0.01f);
         }
 

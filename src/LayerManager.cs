@@ -43,7 +43,7 @@ public class LayerManager : MonoBehaviour
         var filmHeightUnits = 2.0f * depth * Mathf.Tan(halfFOV * Mathf.Deg2Rad);
 
         // Unity 'pixels' per Unity unit at this distance
-        var unityPixelsPerUnity = (halfFilmHeightPx) / filmHeightUnits * width;
+        var unityPixelsPerUnity = (halfFilmHeightPx) / filmHeightUnits * height;
 
         // Width of the right eye capture frustum in world space in Unity units, based on the eye frustum aspect ratio and FOV
         var filmWidthUnits = filmHeightUnits * mainCamera.GetComponent<Camera>().aspect;

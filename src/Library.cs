@@ -228,7 +228,7 @@ public class Library : MonoBehaviour
                     // Refresh cloud/downloaded icons when reopening menu
                     if (options[i].active && !options[i].isFolder)
                     {
-                        options[i].cloudIcon.SetActive(false);
+                        options[i].cloudIcon.SetActive(!options[i].file.IsDownloaded());
                         options[i].downloadedIcon.SetActive(options[i].file.IsDownloaded());
                     }
                 }
@@ -520,7 +520,7 @@ public class Library : MonoBehaviour
                 } 
                 else
                 {
-                    index = Math.Min(maxOnLastPage - 1, items.Count % numPerPage - 1);
+                    index = maxOnLastPage - 1;
                 }
                 LoadPage((int)Math.Ceiling((double)items.Count / (double)numPerPage)-1);
             }
@@ -729,6 +729,11 @@ public class Library : MonoBehaviour
         {
             Log("Network error " + url);
             Log(req.error + " " + url);
+            // The error body was saved to the thumb path; it is removed so the cover is asked for again.
+            if (req.isHttpError && url.StartsWith("http")) { System.IO.File.Delete(file.GetThumbPath()); }
+            req.Dispose();
+            // A tile that shows another file by now is left as it is.
+            if (option.file != file) { yield break; }
             option.imageObject.SetActive(false);
             option.noThumbIcon.SetActive(true);
             option.backgroundImage.gameObject.SetActive(true);
@@ -740,10 +745,13 @@ public class Library : MonoBehaviour
             {
                 // Once the file is written, GetCoverUrl returns the local path, so this second
                 // pass ends without another download.
+                req.Dispose();
                 yield return LoadTexture(file, option);
                 yield break;
             }
             var tex = DownloadHandlerTexture.GetContent(req);
+            req.Dispose();
+            if (option.file != file) { UnityEngine.Object.DestroyImmediate(tex, true); yield break; }
             option.imageObject.SetActive(true);
             option.noThumbIcon.SetActive(false);
             option.image.texture = tex;

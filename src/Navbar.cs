@@ -67,7 +67,7 @@ public class Navbar : MonoBehaviour
     private void OnEnable()
     {
         if (tabs == null) { return; }  // Not yet initialized. State.subscribe will handle.
-        if (tabs[0] == Tab.BACK && tabs.Count == 1)
+        if (tabs.Count == 1)
         {
             indexActive = 0;
         }

@@ -9,14 +9,25 @@ public class OverlayFadeIn : MonoBehaviour
     void Start()
     {
         if (overlay == null) { overlay = GetComponent<OVROverlay>(); }
-        OVRManager.HMDMounted += () => { SetOpacity(0f); };
-        OVRManager.HMDUnmounted += () => { SetOpacity(0f); };
+        OVRManager.HMDMounted += Hide;
+        OVRManager.HMDUnmounted += Hide;
 
         State.Instance.On(State.EventKey.recenter, (val) =>
         {
             if (overlay.tex2DMaterial.GetFloat("_Opacity") == 1) { return; }
             LeanTween.value(gameObject, SetOpacity, 0f, 1f, duration).setEaseOutQuint();
         }, false);
+        if (overlay.tex2DMaterial != null) { SetOpacity(0f); }
+    }
+
+    void OnDestroy()
+    {
+        OVRManager.HMDMounted -= Hide;
+        OVRManager.HMDUnmounted -= Hide;
+    }
+
+    void Hide()
+    {
         SetOpacity(0f);
     }
 

@@ -49,11 +49,20 @@ public class Server : MonoBehaviour
         state.ServerUrlSet(serverUrl);
         StartCoroutine(InitDiscovery());
 
-        OVRManager.HMDMounted += () =>
-        {
-            if (string.IsNullOrEmpty(state.mediaServerUrl)) { DiscoverCompanion(); }
-            else { StartCoroutine(SyncMedia()); }
-        };
+        OVRManager.HMDMounted += OnHMDMounted;
+    }
+
+    void OnHMDMounted()
+    {
+        if (string.IsNullOrEmpty(state.mediaServerUrl)) { DiscoverCompanion(); }
+        else { StartCoroutine(SyncMedia()); }
+    }
+
+    void OnDestroy()
+    {
+        OVRManager.HMDMounted -= OnHMDMounted;
+        // Ends the broadcast listener, which waits in Receive.
+        client?.Close();
     }
 
     void Start()
@@ -112,7 +121,8 @@ public class Server : MonoBehaviour
 
         Task.Run(() =>
         {
-            while (string.IsNullOrEmpty(mediaServerUrl))
+            // Keeps listening after a companion is found, for the replies when it is searched for again.
+            while (true)
             {
                 Log("Waiting for broadcast.");
                 byte[] receivedBytes = client.Receive(ref from);
@@ -149,6 +159,9 @@ public class Server : MonoBehaviour
             {
                 Log(string.Format("Error requesting data from companion {0}.", req.responseCode));
                 mediaServerUrl = null;
+                // A companion found again is synced again; the devices found before are searched for anew.
+                synced = false;
+                ssdpDevices = null;
                 state.MediaServerDisconnect();
                 DiscoverCompanion();
                 yield break;
@@ -217,7 +230,7 @@ public class Server : MonoBehaviour
         string filePath = Application.persistentDataPath + "/companion.json";
         if (!File.Exists(filePath)) { yield break; }
         MediaServerResponse res = JsonConvert.DeserializeObject<MediaServerResponse>(File.ReadAllText(filePath));
-        UnityWebRequest req = UnityWebRequest.Get(res.mediaServerUrl);
+        using UnityWebRequest req = UnityWebRequest.Get(res.mediaServerUrl);
         yield return req.SendWebRequest();
         if (req.isNetworkError || req.isHttpError) { yield break; }
         if (string.IsNullOrEmpty(mediaServerUrl))
@@ -262,10 +275,12 @@ public class Server : MonoBehaviour
         {
             state.Offline(true);
             Log(req.error);
+            req.Dispose();
             yield break;
         }
         Dictionary<string, ComicSeries> publicComics;
         publicComics = JsonConvert.DeserializeObject<Dictionary<string, ComicSeries>>(req.downloadHandler.text);
+        req.Dispose();
 
         req = UnityWebRequest.Get(string.Join("/", state.serverUrl, "featured/v2"));
         req.timeout = 3;
@@ -274,9 +289,11 @@ public class Server : MonoBehaviour
         {
             state.Offline(true);
             Log(req.error);
+            req.Dispose();
             yield break;
         }
         string[] featuredComics = JsonConvert.DeserializeObject<string[]>(req.downloadHandler.text);
+        req.Dispose();
 
         state.ComicLibraryPublicLoad(publicComics, featuredComics);
         state.Offline(false);

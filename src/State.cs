@@ -185,6 +185,7 @@ public class State : MonoBehaviour
 
     var path = string.Join("/", libraryFolderActive.path);
     libraryBookmarks[path] = index;
+    SetDirty(Key.libraryBookmarks);
     Publish();
   }
 

@@ -19,14 +19,8 @@ public class UIPositioning : MonoBehaviour
 		{
 			ResetUIPosition();
 			// A headset can be put back on with the head turned, so the menu is placed again after
-			// it is mounted.
-			OVRManager.HMDMounted += () =>
-			{
-				// Skips the reset while this menu is hidden, because a coroutine cannot be started
-				// on an inactive object.
-				if (!gameObject.activeSelf) return;
-				StartCoroutine(DelayedReset());
-			};
+			// it is mounted, while the menu is enabled.
+			OVRManager.HMDMounted += OnHMDMounted;
 		}
 		else
 		{
@@ -35,6 +29,19 @@ public class UIPositioning : MonoBehaviour
 			offset = new Vector3(0f, 0f, 1.85f);
 			ResetUIPosition();
 		}
+	}
+
+	void OnDisable ()
+	{
+		OVRManager.HMDMounted -= OnHMDMounted;
+	}
+
+	void OnHMDMounted ()
+	{
+		// Skips the reset while this menu is hidden, because a coroutine cannot be started
+		// on an inactive object.
+		if (!gameObject.activeSelf) return;
+		StartCoroutine(DelayedReset());
 	}
 
 	IEnumerator DelayedReset ()
@@ -48,7 +55,7 @@ public class UIPositioning : MonoBehaviour
 	{
 		if (OVRInput.GetDown(OVRInput.Button.PrimaryThumbstick, OVRInput.Controller.Active)
 			|| OVRInput.GetDown(OVRInput.Button.SecondaryThumbstick, OVRInput.Controller.Active)
-			|| Input.GetKey(KeyCode.R))
+			|| Input.GetKeyDown(KeyCode.R))
 		{
 			ResetUIPosition();
 		}

@@ -18,7 +18,9 @@ public sealed class App : IDisposable
   public static readonly string Root = FindRoot();
   static readonly string Configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
 
-  readonly Process servers;
+  Process servers;
+  readonly string serverArgs;
+  readonly bool companion;
   readonly Process player;
   readonly BlockingCollection<string> lines = new BlockingCollection<string>();
   readonly StringBuilder log = new StringBuilder();
@@ -28,20 +30,15 @@ public sealed class App : IDisposable
 
   /// <param name="data">A data folder to reuse; a new one by default.</param>
   /// <param name="discovery">The ways the companion answers discovery: broadcast, ssdp, both or none.</param>
-  /// <param name="cloudFixture">The fixture folder that the cloud stand-in serves.</param>
-  public App(string playerArgs = "", bool companion = true, bool cloud = true, string data = null, string discovery = "broadcast,ssdp", string cloudFixture = "cloud")
+  /// <param name="cloudFixture">The fixture folder (or any folder's full path) that the cloud stand-in serves.</param>
+  /// <param name="companionFixture">The same for the companion stand-in.</param>
+  public App(string playerArgs = "", bool companion = true, bool cloud = true, string data = null, string discovery = "broadcast,ssdp", string cloudFixture = "cloud", string companionFixture = "companion")
   {
     Data = data ?? Directory.CreateTempSubdirectory("reader-data").FullName;
     this.cloud = cloud;
-    var serverArgs = (companion ? $"--companion \"{Fixture("companion")}\" --discovery {discovery} " : "") + (cloud ? $"--cloud \"{Fixture(cloudFixture)}\"" : "");
-    if (serverArgs != "")
-    {
-      servers = Start(Path.Combine(Root, "stubs/Servers/bin", Configuration, "net10.0/StandInServers.dll"), serverArgs);
-      var started = 0;
-      while (started < (companion ? 1 : 0) + (cloud ? 1 : 0) && servers.StandardOutput.ReadLine() != null) started++;
-      servers.ErrorDataReceived += (_, e) => { lock (serverLog) serverLog.AppendLine(e.Data); };
-      servers.BeginErrorReadLine();
-    }
+    this.companion = companion;
+    serverArgs = (companion ? $"--companion \"{Fixture(companionFixture)}\" --discovery {discovery} " : "") + (cloud ? $"--cloud \"{Fixture(cloudFixture)}\"" : "");
+    if (serverArgs != "") StartServers();
     player = Start(Path.Combine(Root, "player/bin", Configuration, "net10.0/Player.dll"), $"--data \"{Data}\" {playerArgs}");
     player.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Add(e.Data); };
     player.ErrorDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
@@ -130,6 +127,15 @@ public sealed class App : IDisposable
     WaitFor("Little Book");
     Send("key Space");
     return WaitFor("Chapter Three: Home");
+  }
+
+  public void StartServers()
+  {
+    servers = Start(Path.Combine(Root, "stubs/Servers/bin", Configuration, "net10.0/StandInServers.dll"), serverArgs);
+    var started = 0;
+    while (started < (companion ? 1 : 0) + (cloud ? 1 : 0) && servers.StandardOutput.ReadLine() != null) started++;
+    servers.ErrorDataReceived += (_, e) => { lock (serverLog) serverLog.AppendLine(e.Data); };
+    servers.BeginErrorReadLine();
   }
 
   public void StopServers()

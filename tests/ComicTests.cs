@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -49,6 +50,28 @@ public class ComicTests
     app.WaitFor("My Comics");
     app.Send("key RightArrow", "key Space");
     app.WaitForMatch(Page("Page Current", 6));
+  }
+
+  [Fact]
+  public void APageTheServerFailsToGiveIsDownloadedAgain()
+  {
+    var cloud = Directory.CreateTempSubdirectory("reader-cloud").FullName;
+    foreach (var file in Directory.GetFiles(App.Fixture("cloud"), "*", SearchOption.AllDirectories))
+    {
+      var copy = Path.Combine(cloud, Path.GetRelativePath(App.Fixture("cloud"), file));
+      Directory.CreateDirectory(Path.GetDirectoryName(copy));
+      File.Copy(file, copy);
+    }
+    using var app = new App(companion: false, data: App.SavedData(TutorialDone), cloudFixture: cloud);
+    app.OpenApp("Comics");
+    app.OpenTab(1, "space-cats/issue-1/000");
+    var page = Path.Combine(cloud, "space-cats/issue-1/04.png");
+    File.Move(page, page + ".away");
+
+    app.Send("key RightArrow", "key Space", "wait 0.5", "key Space");
+    app.WaitUntil(_ => app.ServerLog.Contains("space-cats/issue-1/003 -> 404"), "the failed page");
+    File.Move(page + ".away", page);
+    app.WaitUntil(_ => app.ServerLog.Contains("space-cats/issue-1/003 -> 200"), "the page downloaded");
   }
 
   [Fact]

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Xunit;
 
 /// <summary>Headset and UI chores, and the editor's 2D mode (job 12).</summary>
@@ -10,6 +11,9 @@ public class HeadsetTests
     var screen = app.WaitFor("Menu [overlay shown opacity 1] [raycaster OVRRaycaster]");
     Assert.Contains("hand_left_renderPart_0 [Hand]", screen);
     Assert.Contains("UI Camera [camera y 0 size 0.45]", screen);
+    // The menu's quad is wider than it is high, and so is the texture its camera draws.
+    var target = Regex.Match(screen, @"UI Camera .* \[target (\d+)x(\d+)\]");
+    Assert.True(int.Parse(target.Groups[1].Value) > int.Parse(target.Groups[2].Value), target.Value);
     Assert.DoesNotContain("2D Camera", screen);
 
     app.Send("wait 0.5", "unmount");

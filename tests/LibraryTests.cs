@@ -1,4 +1,6 @@
 using System.IO;
+using System.IO.Compression;
+using System.Text.RegularExpressions;
 using Xunit;
 
 /// <summary>My Comics and My Books, and what is saved of them (jobs 3, 7 and 9).</summary>
@@ -10,6 +12,8 @@ public class LibraryTests
     using var app = new App(cloud: false);
     app.OpenApp("Comics");
     app.OpenTab(2, "Heroes One");
+    // A comic's cover is its first page, fetched from the companion and kept as a thumb.
+    app.WaitForMatch(@"Image \[texture \S+/thumbs/\w+\.jpg 64x96\]");
 
     app.Send("key Space");
     var screen = app.WaitFor("Nav Title \"Browsing Sub\"");
@@ -21,6 +25,38 @@ public class LibraryTests
     app.WaitFor("Nav Title \"Browsing companion\"");
     app.Send("key Escape");
     app.WaitFor("Home Menu");
+  }
+
+  [Fact]
+  public void LeftFromTheBottomRowOfTheFirstPageWrapsToTheLastTileOfTwoFullPages()
+  {
+    var folder = Directory.CreateTempSubdirectory("reader-companion").FullName;
+    for (var i = 1; i <= 20; i++) File.Copy(App.Fixture("companion/Sub/Deeper/Deep Dive.cbz"), Path.Combine(folder, $"Comic {i:00}.cbz"));
+    using var app = new App(cloud: false, companionFixture: folder);
+    app.OpenApp("Comics");
+    app.OpenTab(2, "Comic 10");
+
+    app.Send("key DownArrow");
+    app.WaitFor("Tile 5 (highlighted)");
+    app.Send("key LeftArrow");
+    var screen = app.WaitFor("Tile 9 (highlighted)");
+    Assert.Contains("Comic 20", screen);
+  }
+
+  [Fact]
+  public void ACoverTheCompanionCannotGiveIsAskedForAgain()
+  {
+    var folder = Directory.CreateTempSubdirectory("reader-companion").FullName;
+    var book = Path.Combine(folder, "Plain.epub");
+    File.Copy(App.Fixture("companion/Books/Little Book.epub"), book);
+    using (var zip = ZipFile.Open(book, ZipArchiveMode.Update)) zip.GetEntry("OEBPS/cover.png").Delete();
+    using var app = new App(cloud: false, companionFixture: folder);
+    app.OpenApp("Books");
+    app.OpenTab(1, "NoThumb");
+    var asked = Regex.Matches(app.ServerLog, "GET /comics/thumbnail/").Count;
+
+    app.Send("mount");
+    app.WaitUntil(_ => Regex.Matches(app.ServerLog, "GET /comics/thumbnail/").Count > asked, "the cover asked for again");
   }
 
   [Fact]

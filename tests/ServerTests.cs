@@ -39,6 +39,19 @@ public class ServerTests
   }
 
   [Fact]
+  public void PageJumpsStayOnTheFeaturedPagesThatHoldComics()
+  {
+    using var app = new App(companion: false);
+    app.OpenApp("Comics");
+    app.OpenTab(1, "space-cats/issue-1/000");
+
+    app.Send("key LeftShift+LeftArrow");
+    app.WaitFor("Cover 1 [Cover http://localhost:51934/cdn/space-cats/issue-1/000");
+    app.Send("key LeftShift+RightArrow");
+    app.WaitFor("Cover 1 [Cover http://localhost:51934/cdn/space-cats/issue-1/000");
+  }
+
+  [Fact]
   public void FeaturedComicsKeepTheFeaturedListOrderPastTheTenth()
   {
     using var app = new App(companion: false, cloudFixture: "cloud-featured");
@@ -80,7 +93,7 @@ public class ServerTests
   }
 
   [Fact]
-  public void LosingTheCompanionFallsBackToDownloadsOnly()
+  public void LosingTheCompanionFallsBackToDownloadsOnlyUntilItIsFoundAgain()
   {
     using var app = new App(cloud: false);
     app.OpenApp("Comics");
@@ -91,5 +104,10 @@ public class ServerTests
     var screen = app.WaitFor("My Comics  \uf0c7");
     Assert.DoesNotContain("Heroes One", screen);
     Assert.Contains("Empty State", screen);
+
+    // Back again, it is found and synced on the next mount.
+    app.StartServers();
+    app.Send("mount");
+    app.WaitFor("Heroes One");
   }
 }

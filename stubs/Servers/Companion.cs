@@ -82,9 +82,8 @@ class Companion
         ("POST", ["comics", "close"]) => Release(null),
         ("GET", ["comics", "colors", var id]) => Colors(id),
         ("POST", ["comics", "downloaded"]) => Downloaded(req),
-        ("GET", ["books", "thumbnail", var id]) => Page(id, "0"), // the app's Comic.GetServerThumbUrl
-        ("GET", ["comics", "thumbnail", var id]) =>                  // the app's Book.GetServerThumbUrl
-            Find(id, false) is string f && CoverOf(f) is byte[] cover ? Reply.Image(cover) : null,
+        ("GET", ["comics", "thumbnail", var id]) =>                  // a comic's first page or a book's cover
+            Find(id, true) != null ? Page(id, "0") : Find(id, false) is string f && CoverOf(f) is byte[] cover ? Reply.Image(cover) : null,
         ("GET", ["books", "download", var id]) => Find(id, false) is string f ? Reply.Json(BookText.Chapters(f)) : null,
         _ => null,
     };

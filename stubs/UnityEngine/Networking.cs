@@ -88,7 +88,7 @@ namespace UnityEngine.Networking
           var bytes = await response.Content.ReadAsByteArrayAsync(cancel.Token);
           responseCode = (long)response.StatusCode;
           if (isHttpError) error = "HTTP/1.1 " + responseCode + " " + response.ReasonPhrase;
-          downloadHandler?.Finish(isHttpError && downloadHandler is DownloadHandlerFile ? null : bytes);
+          downloadHandler?.Finish(bytes);
         }
       }
     }
@@ -120,7 +120,7 @@ namespace UnityEngine.Networking
 
   public class DownloadHandlerBuffer : DownloadHandler { }
 
-  /// <summary>Writes the body to a file (creating its folder); a failed request writes nothing.</summary>
+  /// <summary>Writes the body to a file (creating its folder), an HTTP error's body too; a request that got no reply writes nothing.</summary>
   public class DownloadHandlerFile : DownloadHandler
   {
     readonly string path;
