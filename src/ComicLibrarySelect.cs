@@ -107,7 +107,6 @@ public class ComicLibrarySelect : MonoBehaviour {
 
     if (comics == null) { return; }
 
-    var itemsCount = comicSeriesActive == null ? comicsSorted.Count : comicSeriesActive.issues.Length;
     // Navigation. Page jumps stay within the pages that hold items and land on one of them.
     if (InputUtils.Left(false)) {
       Navigate(-1);
@@ -116,6 +115,7 @@ public class ComicLibrarySelect : MonoBehaviour {
     } else if (InputUtils.Left(true)) {
       if (page > 0) { LoadPage(page - 1); }
     } else if (InputUtils.Right(true)) {
+      var itemsCount = comicSeriesActive == null ? comicsSorted.Count : comicSeriesActive.issues.Length;
       if ((page + 1) * numPerPage < itemsCount) {
         index = System.Math.Min(index, itemsCount - 1 - (page + 1) * numPerPage);
         LoadPage(page + 1);
