@@ -22,9 +22,9 @@ public class RaycasterToggle : MonoBehaviour
         }
 
         // VR Mode.
-        OVRRaycaster raycaster1 = gameObject.AddComponent<OVRRaycaster>();
-        raycaster1.blockingObjects = GraphicRaycaster.BlockingObjects.TwoD;
-        Camera mainCamera1 = GameObject.Find("CenterEyeAnchor").GetComponent<Camera>();
-        gameObject.GetComponent<Canvas>().worldCamera = mainCamera1;
+        OVRRaycaster ovrRaycaster = gameObject.AddComponent<OVRRaycaster>();
+        ovrRaycaster.blockingObjects = GraphicRaycaster.BlockingObjects.TwoD;
+        Camera centerEyeCamera = GameObject.Find("CenterEyeAnchor").GetComponent<Camera>();
+        gameObject.GetComponent<Canvas>().worldCamera = centerEyeCamera;
     }
 }
