@@ -89,8 +89,8 @@ public class ComicLibrarySelect : MonoBehaviour {
   }
 
   void Update() {
-    // Input is handled only on tab 4 and outside onboarding.
-    if (state.isOnboarding || state.tabActive != 4) { return; }
+    // Input is handled only on the Featured tab and outside onboarding.
+    if (state.isOnboarding || state.tabActive != (int)Tab.COMIC_FEATURED) { return; }
     
     // Navbar toggling.
     if (state.navbarActive && InputUtils.Down(true) && !state.isOffline) {
@@ -167,7 +167,7 @@ public class ComicLibrarySelect : MonoBehaviour {
         // Wrapping back from page 0 lands on the last item of the last page: 7 comics give index 0
         // on page 2; 6 comics give -1, corrected to slot 2.
         index = totalComicsCount % numPerPage - 1;
-        if (index == -1) { index = 2; }
+        if (index == -1) { index = numPerPage - 1; }
         LoadPage((int) System.Math.Ceiling((decimal) totalComicsCount / numPerPage) - 1);
       }
     }
@@ -463,7 +463,7 @@ public class ComicLibrarySelect : MonoBehaviour {
       withinRange = absIndex >= (page ) * numPerPage && absIndex < (page ) * numPerPage + numPerPage; // (1)
       if (!withinRange) { yield break; } // Stop processing if the comic is not within range of current view.
 
-      var stillInPageSection = state.tabActive == 4;
+      var stillInPageSection = state.tabActive == (int)Tab.COMIC_FEATURED;
       // In the series view the entry may have been removed from comics meanwhile; indexing comics
       // with a missing id would throw elsewhere, so the tile is left alone.
       if (comicSeriesActive == null && (!comics.ContainsKey(comic.id) || !stillInPageSection)) { yield break; } // (2, 3)

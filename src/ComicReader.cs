@@ -475,11 +475,12 @@ public class ComicReader : MonoBehaviour
 
     private void ResetComicToLoadState()
     {
-        // Restores the layout: the camera at 0, prev 50 above and next 50 below the current page.
+        // Restores the layout: the camera at 0, prev one page height above and next one below the
+        // current page.
         cameraComic.transform.localPosition = cameraComic.transform.localPosition.SetY(0);
-        pagePrev.transform.localPosition = page.transform.localPosition.SetY(50f);
+        pagePrev.transform.localPosition = page.transform.localPosition.SetY(ComicConstants.PAGE_HEIGHT_W_MARGIN);
         page.transform.localPosition = page.transform.localPosition.SetY(0);
-        pageNext.transform.localPosition = page.transform.localPosition.SetY(-50f);
+        pageNext.transform.localPosition = page.transform.localPosition.SetY(-ComicConstants.PAGE_HEIGHT_W_MARGIN);
 
         isLoading[pagePrev] = true;
         // Current page might have already been loaded
