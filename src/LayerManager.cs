@@ -33,23 +33,20 @@ public class LayerManager : MonoBehaviour
         var filmHeightPx = 1600.0f;
 
         var halfFilmWidthPx = filmWidthPx * 0.5f;
-        // Holds the full film height despite its name; the height ratio below uses all 1600
-        // pixels.
-        var halfFilmHeightPx = filmHeightPx;
 
         var halfFOV = mainCamera.GetComponent<Camera>().fieldOfView / 2.0f;
 
         // Calculate the number of units high the camera sees at this distance
         var filmHeightUnits = 2.0f * depth * Mathf.Tan(halfFOV * Mathf.Deg2Rad);
 
-        // Unity 'pixels' per Unity unit at this distance
-        var unityPixelsPerUnity = (halfFilmHeightPx) / filmHeightUnits * height;
+        // Height of the overlay quad in Unity pixels at this distance
+        var quadHeightPx = filmHeightPx / filmHeightUnits * height;
 
         // Width of the right eye capture frustum in world space in Unity units, based on the eye frustum aspect ratio and FOV
         var filmWidthUnits = filmHeightUnits * mainCamera.GetComponent<Camera>().aspect;
 
         // Divide the known Unity filmed eye view FOV by the full FOV width in units and multiply by the width of the overlay quad in Unity units
-        var unityUnitsPerUnityPixel = halfFilmWidthPx / filmWidthUnits * width;
+        var quadWidthPx = halfFilmWidthPx / filmWidthUnits * width;
 
         // Calculate the actual size for the orthal camera based on the unity units
         float orthographicSize = height / 2.0f;
@@ -68,8 +65,8 @@ public class LayerManager : MonoBehaviour
         // Size scales with textureSizeScaleFactor for supersampling; the factor 2 doubles both
         // sides before the int cast truncates.
         RenderTexture renderTarget = new RenderTexture(
-                (int)(unityUnitsPerUnityPixel * textureSizeScaleFactor),
-                (int)(unityPixelsPerUnity * textureSizeScaleFactor),
+                (int)(quadWidthPx * textureSizeScaleFactor),
+                (int)(quadHeightPx * textureSizeScaleFactor),
                 0,
                 RenderTextureFormat.ARGB32,
                 RenderTextureReadWrite.sRGB)
