@@ -548,9 +548,8 @@ public class ComicLibrarySelect : MonoBehaviour {
   }
 
   void SetPaginationText(int pageNum, int pageTotal) {
-    var text = paginationText; 
     paginationText.gameObject.SetActive(pageTotal > 1);
-    text.text = string.Join(" ", new string[]{ (pageNum + 1).ToString("00"), " / ", pageTotal.ToString("00") });
+    paginationText.text = string.Join(" ", new string[]{ (pageNum + 1).ToString("00"), " / ", pageTotal.ToString("00") });
   }
 
   void OnIssueSelectionBack() {

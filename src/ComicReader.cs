@@ -286,7 +286,6 @@ public class ComicReader : MonoBehaviour
             return;
         if (isExiting)
             return;
-        var overlay = ovrOverlayCurrentPage;
         // The sharp overlay is shown only when no page-turn fade is running and the camera is
         // within 3.45 units of the page.
         if (visible && !controller.isTurningPageFade && controller.distance <= 3.45f) {
@@ -296,7 +295,7 @@ public class ComicReader : MonoBehaviour
             UpdateCurrentPageOverlay();
             // An active overlay that is not shrunk to hideScale is already showing, so nothing
             // else is needed.
-            if (overlay.active && overlay.transform.localScale.x != hideScale.x)
+            if (ovrOverlayCurrentPage.active && ovrOverlayCurrentPage.transform.localScale.x != hideScale.x)
                 return;
             var textureSize = loader.GetTextureSize(currentPage);
             if (textureSize[0] == -1 || textureSize[1] == -1) {
@@ -304,15 +303,15 @@ public class ComicReader : MonoBehaviour
             }
             var aspect = ((float)textureSize[0] / textureSize[1]);
             if (aspect >= 1f && !state.comicTutorialActive) {
-                overlay.transform.localScale = GetLandscapeScale(aspect, true);
+                ovrOverlayCurrentPage.transform.localScale = GetLandscapeScale(aspect, true);
             } else {
-                overlay.transform.localScale = new Vector3(WIDTH * PAGE_SCALE_MULTIPLIER, HEIGHT * PAGE_SCALE_MULTIPLIER, 1f);
+                ovrOverlayCurrentPage.transform.localScale = new Vector3(WIDTH * PAGE_SCALE_MULTIPLIER, HEIGHT * PAGE_SCALE_MULTIPLIER, 1f);
             }
             // Activation is deferred by a frame, and the mesh page fades out beneath the overlay
             // so the two are not drawn over each other.
             StartCoroutine(OverlaySetActive(true));
             StartCoroutine(FadeInCurrentPageOverlay());
-        } else if (!visible && overlay.active) {
+        } else if (!visible && ovrOverlayCurrentPage.active) {
             // Stops a running fade-out on the mesh page before its opacity is restored to 1.
             LeanTween.cancel(pagePrev);
             LeanTween.cancel(page);

@@ -119,7 +119,7 @@ public class ComicSky : MonoBehaviour
 
         for (var i = 0; i < 4; i++) {
             startColors[i] = mat.GetColor(colorProperties[i]);
-            endColors[i] = new Color((float)colorPalette[i][0], (float)colorPalette[i][1], (float)colorPalette[i][2]);
+            endColors[i] = new Color(colorPalette[i][0], colorPalette[i][1], colorPalette[i][2]);
             if (!skipDesat)
                 endColors[i] = Desaturate(endColors[i]);
         }

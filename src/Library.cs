@@ -170,7 +170,7 @@ public class Library : MonoBehaviour
     private List<Option> options = new List<Option>();
     private State state;
     private float lastNavigateTime;
-    private UnityEngine.Vector3 scaleEnter = new UnityEngine.Vector3(1.025f, 1.025f, 1.025f);
+    private Vector3 scaleEnter = new Vector3(1.025f, 1.025f, 1.025f);
     private bool LOG = true;
     private List<FolderItem> items = new List<FolderItem>();
 

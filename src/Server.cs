@@ -112,7 +112,7 @@ public class Server : MonoBehaviour
                     string broadcastAddress = GetBroadcastAddress(ip.Address, ip.IPv4Mask);
                     if (!ips.Contains(broadcastAddress))
                     {
-                        ips.Add(GetBroadcastAddress(ip.Address, ip.IPv4Mask));
+                        ips.Add(broadcastAddress);
                     }
                 }
                 yield return new WaitForSeconds(0);
@@ -167,8 +167,7 @@ public class Server : MonoBehaviour
                 yield break;
             }
 
-            MediaServerResponse response;
-            response = JsonConvert.DeserializeObject<MediaServerResponse>(req.downloadHandler.text);
+            MediaServerResponse response = JsonConvert.DeserializeObject<MediaServerResponse>(req.downloadHandler.text);
             state.MediaServerSync(response);
             Log(string.Format("{0} books received from desktop app.", response.books.Count));
             Log(string.Format("{0} comics received from desktop app.", response.comics.Count));
@@ -278,8 +277,7 @@ public class Server : MonoBehaviour
             req.Dispose();
             yield break;
         }
-        Dictionary<string, ComicSeries> publicComics;
-        publicComics = JsonConvert.DeserializeObject<Dictionary<string, ComicSeries>>(req.downloadHandler.text);
+        Dictionary<string, ComicSeries> publicComics = JsonConvert.DeserializeObject<Dictionary<string, ComicSeries>>(req.downloadHandler.text);
         req.Dispose();
 
         req = UnityWebRequest.Get(string.Join("/", state.serverUrl, "featured/v2"));

@@ -863,7 +863,6 @@ public class State : MonoBehaviour
         var key = keyLookup[args[i]];
         Subscribe(key, () =>
         {
-          var str = (string)parsedExpression.Invoke(state);
           text.text = (string)parsedExpression.Invoke(state);
 
           // Replace FontAwesome characters
