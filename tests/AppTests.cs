@@ -1,7 +1,7 @@
 using System.IO;
 using Xunit;
 
-/// <summary>Saving on headset removal, analytics in production and the debug log panel (jobs 9 to 11).</summary>
+/// <summary>Saving on headset removal, analytics in production and the debug log panel.</summary>
 public class AppTests
 {
   [Fact]

@@ -1,7 +1,7 @@
 using System.Text.RegularExpressions;
 using Xunit;
 
-/// <summary>Reading a book (job 8).</summary>
+/// <summary>Reading a book.</summary>
 public class BookTests
 {
   [Fact]

@@ -2,7 +2,7 @@ using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
 
-/// <summary>Reading a comic (job 6).</summary>
+/// <summary>Reading a comic.</summary>
 public class ComicTests
 {
   const string TutorialDone = "{\"comicTutorialCompleted\": true}";

@@ -1,7 +1,7 @@
 using System.Text.RegularExpressions;
 using Xunit;
 
-/// <summary>Headset and UI chores, and the editor's 2D mode (job 12).</summary>
+/// <summary>Headset and UI chores, and the editor's 2D mode.</summary>
 public class HeadsetTests
 {
   [Fact]

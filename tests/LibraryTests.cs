@@ -3,7 +3,7 @@ using System.IO.Compression;
 using System.Text.RegularExpressions;
 using Xunit;
 
-/// <summary>My Comics and My Books, and what is saved of them (jobs 3, 7 and 9).</summary>
+/// <summary>My Comics and My Books, and what is saved of them.</summary>
 public class LibraryTests
 {
   [Fact]

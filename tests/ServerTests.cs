@@ -1,7 +1,7 @@
 using System.IO;
 using Xunit;
 
-/// <summary>The companion, the cloud API and the CDN, through the stand-in servers (jobs 4 and 5).</summary>
+/// <summary>The companion, the cloud API and the CDN, through the stand-in servers.</summary>
 public class ServerTests
 {
   [Fact]

@@ -1,6 +1,6 @@
 using Xunit;
 
-/// <summary>Start, onboarding, the home menu, the navbar and Back (jobs 1 to 3).</summary>
+/// <summary>Start, onboarding, the home menu, the navbar and Back.</summary>
 public class StartTests
 {
   [Fact]

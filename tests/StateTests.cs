@@ -4,7 +4,7 @@ using TMPro;
 using UnityEngine;
 using Xunit;
 
-/// <summary>The state store that every job rests on, run in this process.</summary>
+/// <summary>The state store that the whole app rests on, run in this process.</summary>
 public class StateTests : IDisposable
 {
   readonly GameObject stateObject = new GameObject("State");
