@@ -504,9 +504,6 @@ public class ComicLoader : MonoBehaviour {
     // Any page is stored in its slot; the texture of the page that held the slot before is freed.
     if (textures[texIndex] != null) {
       DestroyImmediate(textures[texIndex], true);
-      textures[pageNumber%(preloadRange*2)] = null;
-      textureSizes[pageNumber%(preloadRange*2)][0] = -1;
-      textureSizes[pageNumber%(preloadRange*2)][1] = -1;
     }
     
     Texture2D tex = ((DownloadHandlerTexture) www.downloadHandler).texture;
