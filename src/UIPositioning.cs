@@ -38,9 +38,7 @@ public class UIPositioning : MonoBehaviour
 
 	void OnHMDMounted ()
 	{
-		// Skips the reset while this menu is hidden, because a coroutine cannot be started
-		// on an inactive object.
-		if (!gameObject.activeSelf) return;
+		// Only subscribed while enabled, so the menu is active and the coroutine can start.
 		StartCoroutine(DelayedReset());
 	}
 
